@@ -19,7 +19,6 @@ public class ServidorTests : IDisposable
         {
             byte[] dados = new byte[Grande];
             new Random(42).NextBytes(dados);
-            Directory.CreateDirectory(Rascunho);
             File.WriteAllBytes(arq, dados);
         }
         return arq;
@@ -94,7 +93,6 @@ public class ServidorTests : IDisposable
     public void Baixar_retomaArquivoPequenoNumaConexao()
     {
         string b = Instalador.NovaBase(), origem = Path.Combine(Rascunho, "pequeno.txt"), dest = Path.Combine(b, "pequeno.txt");
-        Directory.CreateDirectory(Rascunho);
         File.WriteAllText(origem, string.Concat(Enumerable.Range(0, 300).Select(i => i + ";")));
         File.WriteAllBytes(dest, File.ReadAllBytes(origem).Take(500).ToArray());
         Assert.True((bool)Instalador.Chama("Baixar", ComRange + "pequeno.txt", dest, new FileInfo(origem).Length));
@@ -106,7 +104,6 @@ public class ServidorTests : IDisposable
     public void Baixar_zipFalsoE404DevolvemFalse()
     {
         string b = Instalador.NovaBase(), dest = Path.Combine(b, "falso.zip");
-        Directory.CreateDirectory(Rascunho);
         File.WriteAllText(Path.Combine(Rascunho, "falso.zip"), "<html>nao e zip</html>");
         Assert.False((bool)Instalador.Chama("Baixar", ComRange + "falso.zip", dest, 1L));
         Assert.Contains("ZIP INCOMPLETO (", Log(b));
