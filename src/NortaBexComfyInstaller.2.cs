@@ -560,16 +560,6 @@ internal partial class NortaBexComfyInstaller
                 if (verPy.Length == 0) verPy = "NAO_SEI";
                 L("python code: " + verPy);
                 Ping("pver|" + verPy);
-                // trusted-host no pip.ini: resolve os certificados SSL do proxy
-                try
-                {
-                    string pipDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pip");
-                    Directory.CreateDirectory(pipDir);
-                    File.WriteAllText(Path.Combine(pipDir, "pip.ini"),
-                        "[global]\r\ntrusted-host =\r\n    pypi.org\r\n    files.pythonhosted.org\r\n    pypi.python.org\r\n");
-                    L("pip.ini gravado (certificados liberados para o pip).");
-                }
-                catch { }
                 // dependencias dos custom_nodes
                 string cc = Path.Combine(Base, @"ComfyUI_windows_portable\ComfyUI\custom_nodes");
                 foreach (string nm in new string[] { "ComfyUI-KJNodes", "ComfyUI-Easy-Media", "ComfyUI-Easy-Use", "ComfyUI-VideoHelperSuite", "ComfyUI-SlimDiT", "ComfyUI_Text_Translation", "ComfyUI-WanAnimatePreprocess" })
@@ -1247,7 +1237,7 @@ internal partial class NortaBexComfyInstaller
             InstalarComfyNova(sevenz);
 
             // fim
-            bool okFinal = File.Exists(py2) && File.Exists(Path.Combine(Base, @"ComfyUI_windows_portable\ComfyUI\main.py")) && falhas == 0;
+            bool okFinal = File.Exists(py2) && File.Exists(Path.Combine(Base, @"ComfyUI_windows_portable\ComfyUI\main.py")) && falhas == 0 && pulados == 0;
             if (okFinal)
             {
                 L("==== FIM - INSTALACAO COMPLETA ====");
@@ -1255,7 +1245,7 @@ internal partial class NortaBexComfyInstaller
             }
             else
             {
-                L("==== FIM - INSTALACAO INCOMPLETA (" + falhas + " falha(s)). Corrija os erros e rode de novo (retoma). ====");
+                L("==== FIM - INSTALACAO INCOMPLETA (" + (falhas + pulados) + " falha(s)). Corrija os erros e rode de novo (retoma). ====");
             }
         }
         } // fim do modo padrao (!ModoVl)

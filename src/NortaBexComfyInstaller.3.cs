@@ -595,8 +595,8 @@ partial class NortaBexComfyInstaller
         {
             ProcessStartInfo psi = new ProcessStartInfo(exe, args);
             psi.UseShellExecute = false;
-            Process p = Process.Start(psi);
-            p.WaitForExit();
+            using (Process p = Process.Start(psi))
+                p.WaitForExit();
         }
         catch (Exception e) { L("  ERRO executando " + Path.GetFileName(exe) + ": " + e.Message); }
     }
@@ -607,9 +607,11 @@ partial class NortaBexComfyInstaller
         {
             ProcessStartInfo psi = new ProcessStartInfo(exe, args);
             psi.UseShellExecute = false;
-            Process p = Process.Start(psi);
-            p.WaitForExit();
-            return p.ExitCode;
+            using (Process p = Process.Start(psi))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
         }
         catch (Exception e) { L("  ERRO executando " + Path.GetFileName(exe) + ": " + e.Message); return -1; }
     }
@@ -621,12 +623,14 @@ partial class NortaBexComfyInstaller
             ProcessStartInfo psi = new ProcessStartInfo(exe, args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
-            Process p = Process.Start(psi);
-            // Output is read to the end before WaitForExit, because waiting first could hang once
-            // the child fills the pipe buffer.
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o.Trim();
+            using (Process p = Process.Start(psi))
+            {
+                // Output is read to the end before WaitForExit, because waiting first could hang
+                // once the child fills the pipe buffer.
+                string o = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return o.Trim();
+            }
         }
         catch { return ""; }
     }

@@ -606,8 +606,8 @@ partial class NortaBexComfyInstaller {
 
     }
 
-    // atualiza os EXE com mesmo nome base (NortaBex-ComfyUI-Instalar-v*.exe) na pasta deste exe
-    // e cria o atalho
+    // atualiza os EXE de versao menor com mesmo nome base (NortaBex-ComfyUI-Instalar-v*.exe) na
+    // pasta deste exe e cria o atalho
     static void autoCorrigirCopiasAntigas() {
         try {
             // Location is empty when the assembly was not loaded from a file, and then nothing is
@@ -619,6 +619,10 @@ partial class NortaBexComfyInstaller {
                 // The running exe is skipped. Locked copies fail silently and keep their old
                 // content.
                 if (alvo.Equals(me, StringComparison.OrdinalIgnoreCase)) continue;
+                // Copies named with this version (3.122) or a newer one, or with no version, stay.
+                Version va;
+                if (!Version.TryParse(Path.GetFileNameWithoutExtension(alvo).Substring("NortaBex-ComfyUI-Instalar-v".Length), out va)
+                    || va >= new Version(3, 122)) continue;
                 try { File.Copy(me, alvo, true); L("copia antiga atualizada: " + Path.GetFileName(alvo)); } catch { }
             }
             try { CriarAtalho("NortaBex ComfyUI", me, "", dir); } catch { }

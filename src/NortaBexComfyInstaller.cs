@@ -55,10 +55,10 @@ partial class NortaBexComfyInstaller
         }
 
         // These are the numeric values of Tls12 and Tls13, which .NET 4.5 has no enum names for.
-        // If the runtime rejects either value, the assignment throws and the default protocols
-        // stay.
+        // If the runtime rejects TLS 1.3, the assignment throws and TLS 1.2 is set alone; if it
+        // rejects that too, the default protocols stay.
         try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); } // TLS 1.2 + 1.3
-        catch { }
+        catch { try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)3072; } catch { } }
         ServicePointManager.DefaultConnectionLimit = 64;
         ServicePointManager.Expect100Continue = false;
         ServicePointManager.UseNagleAlgorithm = false;

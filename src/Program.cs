@@ -75,12 +75,13 @@ partial class NortaBexComfyInstaller
             if (tamAtual >= minBytes && (temDone || !temPos)) { L("  JA OK: " + GB(tamAtual)); return true; }
             // MESMO tamanho que o servidor informa: e' o arquivo inteiro, so'
             // sem .done (poderia ter sido copiado a mao de outra maquina) -- grava o .done
-            // e nao baixa 6 GB a toa. So vale com tamanho EXATO: download parcial tem
-            // tamanho diferente e cai no fluxo de retomada abaixo, que le os .pos.
+            // e nao baixa 6 GB a toa. So vale com tamanho EXATO e sem .pos: download parcial
+            // tem tamanho diferente, ou .pos (o segmentado pre-aloca o tamanho inteiro), e cai
+            // no fluxo de retomada abaixo, que le os .pos.
             long tamServidor = ObterTamanho(url);
-            // Only an exact byte match counts. A partial file of any other size goes on to the
+            // Only an exact byte match with no .pos marker counts. Any other file goes on to the
             // resume logic.
-            if (tamAtual > 0 && tamServidor > 0 && tamAtual == tamServidor)
+            if (tamAtual > 0 && tamServidor > 0 && tamAtual == tamServidor && !temPos)
             {
                 for (int i = 0; i < 16; i++) { try { File.Delete(MarkerPos(dest, i)); } catch { } }
                 try { File.WriteAllText(dest + ".done", tamServidor.ToString()); } catch { }
@@ -324,9 +325,11 @@ partial class NortaBexComfyInstaller
             // part layout differs from the one that wrote it.
             if (jaTem[i] < 0 || jaTem[i] > alvoSeg[i]) jaTem[i] = 0;
         }
-        // pre-aloca o arquivo inteiro (uma vez) pra partes escreverem direto na posicao certa
+        // pre-aloca o arquivo inteiro (uma vez) pra partes escreverem direto na posicao certa.
+        // Os .pos de todas as partes vem antes: no tamanho inteiro sem .pos o Baixar o daria por pronto.
         if (!File.Exists(dest) || new FileInfo(dest).Length != total)
         {
+            for (int i = 0; i < n; i++) SalvarMarkerPos(dest, i, jaTem[i]);
             using (FileStream fs = new FileStream(dest, FileMode.OpenOrCreate, FileAccess.Write))
                 fs.SetLength(total);
             L("  arquivo pre-alocado (" + GB(total) + ")");
@@ -365,6 +368,7 @@ partial class NortaBexComfyInstaller
                 Console.Write("\r  " + fname + ": " + pct + "%  (" + GB(bytesAgora) + " / " + GB(total) + ")  " + mbps.ToString("0.0") + " MB/s          ");
                 if (tudo) break;
             }
+            for (int i = 0; i < n; i++) done[i].Close();
             Console.Write("\r" + new string(' ', 110) + "\r");
         }
         for (int i = 0; i < n; i++)
@@ -467,13 +471,15 @@ partial class NortaBexComfyInstaller
         {
             // -s makes Python ignore user site-packages, so pip installs into this interpreter's
             // own environment.
-            string pipArgs = "-s -m pip install --no-warn-script-location --disable-pip-version-check --timeout 15 --retries 2 --trusted-host pypi.org --trusted-host files.pythonhosted.org --trusted-host pypi.python.org " + args;
+            string pipArgs = "-s -m pip install --no-warn-script-location --disable-pip-version-check --timeout 15 --retries 2 " + args;
             ProcessStartInfo si = new ProcessStartInfo(py, pipArgs);
             si.UseShellExecute = false;
-            Process p = Process.Start(si);
-            p.WaitForExit();
-            L("  pip exit code: " + p.ExitCode);
-            return p.ExitCode;
+            using (Process p = Process.Start(si))
+            {
+                p.WaitForExit();
+                L("  pip exit code: " + p.ExitCode);
+                return p.ExitCode;
+            }
         }
         catch (Exception ex) { L("  ERRO pip: " + ex.Message); return -1; }
     }

@@ -95,9 +95,16 @@ public class PassosTests
         File.WriteAllLines(req, new[] { "# dependencias", "", "torch==2.1", "opencv-python[contrib]>=4.8", "Pillow",
             "numpy ; python_version>\"3\"", "einops>=0.6", "  scipy", "Transformers" });
 
-        Assert.True((bool)Instalador.Chama("PipReqFiltrado", Path.Combine(b, "python.exe"), req, "pack", "kornia"));
+        // um python que so anota os argumentos do pip
+        string py = Path.Combine(b, "python.exe");
+        File.WriteAllText(py, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + py).WaitForExit();
+        Assert.True((bool)Instalador.Chama("PipReqFiltrado", py, req, "pack", "kornia"));
 
         Assert.Equal(new[] { "einops>=0.6", "scipy", "kornia" }, File.ReadAllLines(Path.Combine(b, @"tools\_req_pack.txt")));
+        string pip = File.ReadAllText(py + ".args");
+        Assert.StartsWith("-s -m pip install ", pip);
+        Assert.DoesNotContain("--trusted-host", pip);
     }
 
     [Fact]
@@ -194,6 +201,22 @@ public class PassosTests
         File.Delete(tok);
         Instalador.Chama("BaixarTokenGfn", tok);
         Assert.False(File.Exists(tok));
+    }
+
+    [Fact]
+    public void autoCorrigirCopiasAntigas_atualizaSoCopiaDeVersaoMenor()
+    {
+        Instalador.NovaBase();
+        string me = Instalador.Tipo.Assembly.Location, dir = Path.GetDirectoryName(me);
+        string velha = Path.Combine(dir, "NortaBex-ComfyUI-Instalar-v3.99.exe"), nova = Path.Combine(dir, "NortaBex-ComfyUI-Instalar-v3.200.exe");
+        File.WriteAllText(velha, "v3.99"); File.WriteAllText(nova, "v3.200");
+        try
+        {
+            Instalador.Chama("autoCorrigirCopiasAntigas");
+            Assert.Equal(File.ReadAllBytes(me), File.ReadAllBytes(velha));
+            Assert.Equal("v3.200", File.ReadAllText(nova));
+        }
+        finally { File.Delete(velha); File.Delete(nova); }
     }
 
     [Fact]

@@ -36,7 +36,14 @@ public class ServidorTests : IDisposable
         Instalador.Define("ModoTudo", tudo);
         // ffmpeg vai para a LocalApplicationData: longe da pasta do usuario
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "nbx-dados-" + Guid.NewGuid().ToString("N")));
+        // com um python.exe no portable a instalacao passa pelo pip; a config do pip do usuario fica num temporario
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "nbx-config-" + Guid.NewGuid().ToString("N")));
+        string py = Path.Combine(b, "ComfyUI_windows_portable", @"python_embeded\python.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(py));
+        File.WriteAllText(py, "");
         Instalador.Chama("Run");
+        Assert.Contains("Python encontrado", Log(b));
+        Assert.False(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "pip")));
         Assert.Equal(new[] { b }, Directory.GetFileSystemEntries(Path.GetDirectoryName(b)));
         foreach (string f in new[] { "workflow.json", "viggle-workflow.json" })
             Assert.True(File.Exists(Path.Combine(b, f + ".done")), f);
@@ -68,6 +75,18 @@ public class ServidorTests : IDisposable
         Assert.Equal(Hash(origem), Hash(dest));
         Assert.True(File.Exists(dest + ".done"));
         Assert.Empty(Directory.GetFiles(b, "grande.bin.pos*"));
+    }
+
+    [Fact]
+    public void Baixar_retomaSegmentadoInterrompidoAntesDoPrimeiroMarcador()
+    {
+        // a primeira tentativa pre-aloca o arquivo inteiro e nenhuma parte chega a baixar nada
+        string b = Instalador.NovaBase(), origem = ArquivoGrande(), dest = Path.Combine(b, "grande.bin");
+        Assert.False((bool)Instalador.Chama("BaixarSegmentado", ComRange + "nao-existe.bin", dest, 1L, (long)Grande, 6));
+        Assert.Equal(Grande, new FileInfo(dest).Length);
+
+        Assert.True((bool)Instalador.Chama("Baixar", ComRange + "grande.bin", dest, 1L));
+        Assert.Equal(Hash(origem), Hash(dest));
     }
 
     [Fact]
