@@ -92,9 +92,11 @@ partial class NortaBexComfyInstaller
             else if (tamAtual > 0) L("  incompleto: " + GB(tamAtual) + " de " + (tamServidor > 0 ? GB(tamServidor) : "?") + " - retomando");
             int nPart = 1;
             // Over 500 MB uses 16 connections, over 50 MB uses 6. Smaller or unknown sizes go to
-            // the single-connection path.
+            // the single-connection path, except an unknown size with .pos markers: that path
+            // would take the pre-allocated file as complete, so it waits for a run with the size.
             if (tamServidor > 500000000L) nPart = 16;       // GGUF/safetensors grande: varias conexoes em paralelo
             else if (tamServidor > 50000000L) nPart = 6;   // modelos medios
+            if (tamServidor <= 0 && temPos) { L("  INCOMPLETO - rode o instalador de novo (retoma)"); return false; }
             if (tamServidor <= 0 || nPart == 1) return BaixarSimples(url, dest, minBytes);
             L("  " + nPart + " conexoes paralelas (" + GB(tamServidor) + ", escrita direta)");
             return BaixarSegmentado(url, dest, minBytes, tamServidor, nPart);

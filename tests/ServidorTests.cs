@@ -84,6 +84,8 @@ public class ServidorTests : IDisposable
         string b = Instalador.NovaBase(), origem = ArquivoGrande(), dest = Path.Combine(b, "grande.bin");
         Assert.False((bool)Instalador.Chama("BaixarSegmentado", ComRange + "nao-existe.bin", dest, 1L, (long)Grande, 6));
         Assert.Equal(Grande, new FileInfo(dest).Length);
+        // sem o tamanho do servidor o arquivo pre-alocado nao passa por pronto
+        Assert.False((bool)Instalador.Chama("Baixar", ComRange + "nao-existe.bin", dest, 1L));
 
         Assert.True((bool)Instalador.Chama("Baixar", ComRange + "grande.bin", dest, 1L));
         Assert.Equal(Hash(origem), Hash(dest));
